@@ -57,12 +57,12 @@ namespace Lanratra.Cayuga.BriefCamPlugin
         }
         #endregion
 
-        List<Alert> ApiChannel.GetAlerts()
+        List<SeeTec.VcaApi.Alert> ApiChannel.GetAlerts()
         {
             lock (_accessLock)
             {
-                if (_alertList.Count == 0) return new List<Alert>();
-                var alarms = new List<Alert>(_alertList);
+                if (_alertList.Count == 0) return new List<SeeTec.VcaApi.Alert>();
+                var alarms = new List<SeeTec.VcaApi.Alert>(_alertList);
                 Plugin.Logger.Debug($"GetAlerts({Name}): {_alertList.Count}");
                 _alertList.Clear();
                 return alarms;
@@ -172,14 +172,14 @@ namespace Lanratra.Cayuga.BriefCamPlugin
 
         private readonly object _accessLock = new object();
         private readonly int _alertsCacheSize = 1000;
-        private List<Alert> _alertList = new List<Alert>();
+        private List<SeeTec.VcaApi.Alert> _alertList = new List<SeeTec.VcaApi.Alert>();
         private List<int> _errorList = new List<int>();
         private List<MetaData> _metadataList = new List<MetaData>();
         #endregion
 
         #region Public methods
 
-        public void OnAlertOccurred(Alert alert)
+        public void OnAlertOccurred(SeeTec.VcaApi.Alert alert)
         {
             Plugin.Logger.Debug($"AlertOccurred(ThirdpartyEventId = {alert.ThirdpartyEventId}; AlertingRuleIndex = {alert.AlertingRuleIndex}; TimeOfEvent = {alert.TimeOfEvent})");
             lock (_accessLock)
