@@ -148,14 +148,15 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void AlertErrorPaths_UnreadableBodyAnswers500_UnknownCameraIsDropped()
+        public void AlertErrorPaths_UnreadableBodyAnswers500_UnknownCameraIsDropped_NoDetailedClassesIsNoSubtype()
         {
             StartAndDiscover();
             Assert.Equal(Tuple.Create(500, "Internal Server Error"), PostAlert("{ not json"));
             var alerts = CollectAlerts(Channel("1"));
             Assert.Equal(200, PostAlert(AlertJson.Replace("\"CameraID\": 1,", "\"CameraID\": 9,")).Item1);
-            PostAlert(AlertJson);
+            PostAlert(AlertJson.Replace("{ \"Key\": 0, \"Value\": 0.2 }, { \"Key\": 1, \"Value\": 0.7 }", ""));
             WaitUntil(() => alerts.Count == 2, "the known camera's alerts");
+            Assert.Equal(TrackingObjectClassificationSubtypeHuman.Undefined, alerts[0].TObject.SubtypeHuman);
             Assert.Equal(new[] { "1,Intrusion", "1,Loitering" }, File.ReadAllLines(RulesFile));
         }
 
@@ -202,6 +203,24 @@ namespace BriefCamPlugin.Tests
             _plugin.Init();
             WaitUntil(() => _server.Count("Login 200") == 2 && _plugin.Channels.Count == 2, "started afresh");
             Assert.Equal(200, PostAlert(AlertJson).Item1);
+        }
+
+        [Fact]
+        public void Job7_AListenerThatCannotStartIsLogged_DisposeStillLogsOut()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, EventsPort);
+            taken.Start();
+            try
+            {
+                Start();
+                WaitUntil(() => Log().Contains("BriefCam Start failed."), "the failure logged");
+                _plugin.Dispose();
+                WaitUntil(() => _server.Count("DELETE /BOA/v1.0/Authentication/Logout 204") == 1, "logged out");
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
 
         [Fact]

@@ -91,7 +91,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                     };
                     if (alert.Object.ExtendedMetadata != null)
                     {
-                        if (alert.Object.ExtendedMetadata.ObjectClasses != null && alert.Object.ExtendedMetadata.ObjectClasses.DetailedClasses != null)
+                        if (alert.Object.ExtendedMetadata.ObjectClasses != null && alert.Object.ExtendedMetadata.ObjectClasses.DetailedClasses != null && alert.Object.ExtendedMetadata.ObjectClasses.DetailedClasses.Any())
                         {
                             int subtype = alert.Object.ExtendedMetadata.ObjectClasses.DetailedClasses.OrderByDescending(d => d.Value).First().Key;
                             if (apiAlert.TObject.Classification == TrackingObjectClassification.Human)

@@ -25,6 +25,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
         private string _eventsListeningUrl;
         private string _sessionId;
         private JavaScriptSerializer _jsonSerializer;
+        private JavaScriptSerializer _eventsJsonSerializer = new JavaScriptSerializer(); // default limits: anyone may post events
 
         private bool _isRunning;
         private Thread _connectionMonitoringThread;
@@ -179,16 +180,16 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                         _camerasMonitoringThread = new Thread(CamerasMonitoringOnElapsed) { IsBackground = true, Name = $"BriefCamCamerasMonitoringThread" };
                         _camerasMonitoringThread.Start();
 
+                        _isRunning = true;
+
                         _listener = new HttpListener();
                         _listener.Prefixes.Add(_eventsListeningUrl);
                         _listener.Start();
                         _eventsListenningThread = new Thread(EventsListenningOnElapsed) { IsBackground = true, Name = $"BriefCamEventsListenningThread" };
                         _eventsListenningThread.Start();
-
-                        _isRunning = true;
                     }
                 }
-            });
+            }).ContinueWith(t => Plugin.Logger.Error($"BriefCam Start failed. Details: {t.Exception.InnerException.Message}"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public virtual void Stop()
@@ -427,7 +428,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                     var requestJson = reader.ReadToEnd();
                     Plugin.Logger.Trace($"BriefCam Received from [{ctx.Request.RemoteEndPoint}]: {requestJson}.");
 
-                    alert = _jsonSerializer.Deserialize<Alert>(requestJson);
+                    alert = _eventsJsonSerializer.Deserialize<Alert>(requestJson);
 
                     ctx.Response.StatusCode = 200;
                 }
