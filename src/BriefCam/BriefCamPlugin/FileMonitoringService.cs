@@ -158,9 +158,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                 return fileName;
             }
 
-            var baseDirectory = GetBaseDirectory();
-            fileName = Path.Combine(baseDirectory, fileName);
-            return fileName;
+            return Path.Combine(GetBaseDirectory(), fileName);
         }
 
         /// <summary>
@@ -168,8 +166,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
         /// </summary>
         private string GetBaseDirectory()
         {
-            string baseDirectory = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory.FullName;
-            return baseDirectory;
+            return new FileInfo(Assembly.GetExecutingAssembly().Location).Directory.FullName;
         }
         #endregion
     }

@@ -336,7 +336,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                 if (!string.IsNullOrEmpty(_sessionId))
                 {
                     Plugin.Logger.Debug($"BriefCam Disconnect(hostAddress = {_hostAddress}; sessionId = {_sessionId}) started.");
-                    var response = SendHttpRequest($"http://{_hostAddress}/BOA/v1.0/Authentication/Logout", "DELETE");
+                    SendHttpRequest($"http://{_hostAddress}/BOA/v1.0/Authentication/Logout", "DELETE");
                 }
             }
             catch (Exception ex)

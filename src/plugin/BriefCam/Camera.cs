@@ -1,10 +1,10 @@
-using System;
+using System.Collections.Generic;
 
 namespace Lanratra.Cayuga.BriefCamPlugin
 {
     public class CameraCollection
     {
-        public System.Collections.Generic.List<Camera> Cameras { get; set; }
+        public List<Camera> Cameras { get; set; }
     }
     public class Camera
     {
