@@ -100,9 +100,9 @@ namespace Lanratra.Cayuga.BriefCamPlugin
             lock (_accessLock)
             {
                 Plugin.Logger.Debug($"GetMetaDataList: {_metadataList.Count}");
-                var l = new List<MetaData>(_metadataList);
+                var metadata = new List<MetaData>(_metadataList);
                 _metadataList.Clear();
-                return l;
+                return metadata;
             }
         }
 

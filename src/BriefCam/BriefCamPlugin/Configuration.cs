@@ -27,7 +27,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
         }
         #endregion
 
-        #region Public types
+        #region Public methods
 
         public void Initialize()
         {

@@ -121,9 +121,9 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                     try
                     {
                         var response = SendHttpRequest($"http://{_hostAddress}/BOA/v1.0/Cameras", "GET");
-                        var _camerasFromBriefCam = _jsonSerializer.Deserialize<CameraCollection>(response).Cameras;
+                        var camerasFromBriefCam = _jsonSerializer.Deserialize<CameraCollection>(response).Cameras;
 
-                        foreach (var newCamera in _camerasFromBriefCam)
+                        foreach (var newCamera in camerasFromBriefCam)
                         {
                             if (!_cameras.Any(cam => cam.ID == newCamera.ID))
                             {
@@ -134,7 +134,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
 
                         foreach (var oldCamera in _cameras.ToList())
                         {
-                            if (!_camerasFromBriefCam.Any(cam => cam.ID == oldCamera.ID))
+                            if (!camerasFromBriefCam.Any(cam => cam.ID == oldCamera.ID))
                             {
                                 _cameras.Remove(oldCamera);
                                 CameraRemoved(this, oldCamera);
