@@ -430,7 +430,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
 
                     alert = _eventsJsonSerializer.Deserialize<Alert>(requestJson);
 
-                    ctx.Response.StatusCode = 200;
+                    ctx.Response.StatusCode = (int)HttpStatusCode.OK;
                 }
             }
             catch (ThreadAbortException)
@@ -442,7 +442,7 @@ namespace Lanratra.Cayuga.BriefCamPlugin
                 Plugin.Logger.Error($"BriefCam Request processing failed: {ex.Message}");
 
                 responseMessage = "Internal Server Error";
-                ctx.Response.StatusCode = 500;
+                ctx.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             }
 
             Plugin.Logger.Trace($"BriefCam Sending to [{ctx.Request.RemoteEndPoint}] StatusCode '{ctx.Response.StatusCode}' and message: '{responseMessage}'.");
