@@ -87,7 +87,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job1_StartLoadsConfigurationAndLogsIn()
+        public void StartLoadsConfigurationAndLogsIn()
         {
             Start();
             WaitUntil(() => _server.Count("POST /BOA/v1.0/Authentication/Login 200") == 1, "login");
@@ -96,7 +96,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job2_DiscoveryGivesAChannelPerCameraWithItsSavedRules()
+        public void DiscoveryGivesAChannelPerCameraWithItsSavedRules()
         {
             File.WriteAllText(RulesFile, "1,Intrusion\n");
             Start();
@@ -107,7 +107,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job3_CameraMonitoringAddsDisablesAndReenablesChannels()
+        public void CameraMonitoringAddsDisablesAndReenablesChannels()
         {
             StartAndDiscover();
             var parking = Channel("2");
@@ -118,7 +118,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job4_AlertSavesItsRulesAndQueuesOneAlertPerRule()
+        public void AlertSavesItsRulesAndQueuesOneAlertPerRule()
         {
             StartAndDiscover();
             var alerts = CollectAlerts(Channel("1"));
@@ -161,7 +161,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job5_KeepAliveThenNewLoginAfterTheServerLostItsSessions()
+        public void KeepAliveThenNewLoginAfterTheServerLostItsSessions()
         {
             StartAndDiscover();
             WaitUntil(() => _server.Count("KeepAlive 204") > 0, "keep-alive");
@@ -172,7 +172,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job5_LoginRefusedWith412IsTheSessionsLimit()
+        public void LoginRefusedWith412IsTheSessionsLimit()
         {
             _server.Dispose();
             _server = new Server(FreePort(), CamerasFile, 0);
@@ -181,7 +181,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job6_CreateNewChannelAndDeleteChannel()
+        public void CreateNewChannelAndDeleteChannel()
         {
             StartAndDiscover();
             var channel = _plugin.CreateNewChannel("BriefCam_Entrance", 77, "127.0.0.1", 554);
@@ -194,7 +194,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job7_DisposeStopsAndLogsOut_InitStartsAfresh()
+        public void DisposeStopsAndLogsOut_InitStartsAfresh()
         {
             StartAndDiscover();
             _plugin.Dispose();
@@ -206,7 +206,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job7_AListenerThatCannotStartIsLogged_DisposeStillLogsOut()
+        public void AListenerThatCannotStartIsLogged_DisposeStillLogsOut()
         {
             var taken = new TcpListener(IPAddress.Loopback, EventsPort);
             taken.Start();
@@ -224,7 +224,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job8_EditedConfigurationIsReloaded()
+        public void EditedConfigurationIsReloaded()
         {
             Start();
             try
@@ -241,7 +241,7 @@ namespace BriefCamPlugin.Tests
         }
 
         [Fact]
-        public void Job9_IdentityComesFromTheAssemblyFileVersion()
+        public void IdentityComesFromTheAssemblyFileVersion()
         {
             IApiDevice2 plugin = new Plugin();
             Assert.Equal("Lanratra/BriefCam Plugin/1.0.0", $"{plugin.PluginManufacture}/{plugin.PluginName}/{plugin.PluginVersion}");
